@@ -135,4 +135,13 @@ namespace Personnel.Content
 
         public CreateVehicleJson? createVehicle;
     }
+    public sealed class AppearanceJson
+    {
+        public float? gender, height, weight, eyebrowScale, eyebrowThickness, eyebrowRestingHeight, eyebrowRestingAngle, pupilDilation;
+        public string? skinColor, hairPath, hairColor, leftEyeLidColor, rightEyeLidColor, eyeballMaterial, eyeBallTint;
+        public EyeJson? leftEye, rightEye;
+        public List<LayerJson>? faceLayers, bodyLayers, accessories;
+        public Dictionary<string, BoneDistortionJson>? distortion;
+    }
+    public sealed class CreateVehicleJson { }
 }

@@ -144,4 +144,35 @@ namespace Personnel.Model
         /// </summary>
         public List<(string Group, string Target, List<List<string>> Variants)> Entries = new();
     }
+    /// <summary>Built-in customer settings a replacement writes onto the vanilla customer.</summary>
+    public sealed class NpcCustomer
+    {
+        public NpcRange? Spending;
+        public NpcRange? OrdersPerWeek;
+        public NpcRange? MutualRelationRequirement;
+        public string? PreferredOrderDay;
+        /// <summary>hhmm, from the pack's "HH:MM".</summary>
+        public int? OrderTime;
+        public string? Standards;
+        public bool? AllowDirectApproach;
+        public bool? GuaranteeFirstSample;
+        public float? CallPoliceChance;
+        public float? DependenceBase;
+        public float? DependenceMultiplier;
+        public Dictionary<string, float>? Affinities;
+        public List<string>? PreferredProperties;
+    }
+
+    /// <summary>One step of an NPC's day, as the pack names it.</summary>
+    public sealed class NpcScheduleAction
+    {
+        public string? Type;
+        /// <summary>hhmm, -1 when the step has no time.</summary>
+        public int Time = -1;
+        public Vector3? Position;
+        public string? Building;
+        public int? DoorIndex;
+        public string? SeatSet;
+        public string? SeatSetPath;
+    }
 }
