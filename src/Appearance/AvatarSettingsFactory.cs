@@ -25,8 +25,8 @@ internal static class AvatarSettingsFactory
         s.EyebrowRestingAngle = a.EyebrowRestingAngle;
         s.LeftEyeLidColor = a.LeftEyeLidColor;
         s.RightEyeLidColor = a.RightEyeLidColor;
-        s.LeftEyeRestingState = new Eye.EyeLidConfiguration { topLidOpen = a.LeftEyeTop, bottomLidOpen = a.LeftEyeBottom };
-        s.RightEyeRestingState = new Eye.EyeLidConfiguration { topLidOpen = a.RightEyeTop, bottomLidOpen = a.RightEyeBottom };
+        s.LeftEyeRestingState = new EyeLidConfiguration { topLidOpen = a.LeftEyeTop, bottomLidOpen = a.LeftEyeBottom };
+        s.RightEyeRestingState = new EyeLidConfiguration { topLidOpen = a.RightEyeTop, bottomLidOpen = a.RightEyeBottom };
         s.EyeballMaterialIdentifier = a.EyeballMaterial;
         s.EyeBallTint = a.EyeBallTint;
         s.PupilDilation = a.PupilDilation;
