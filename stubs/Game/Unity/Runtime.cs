@@ -31,8 +31,8 @@ namespace UnityEngine
     {
         public static string version { get; set; } = "0.4.0";
 
-        // Set by Quit; the host's frame loop ends when it sees it.
-        public static bool QuitRequested { get; private set; }
+        // Set by Quit; the host's frame loop ends when it sees it (and a new host run clears it).
+        public static bool QuitRequested { get; set; }
 
         public static void Quit() => QuitRequested = true;
     }
