@@ -16,7 +16,7 @@ using System.Web;
 
 namespace NpcVault;
 
-internal static class Program
+public static class Program
 {
     private const string Alphabet = "23456789abcdefghjkmnpqrstuvwxyz";
 
@@ -32,7 +32,7 @@ internal static class Program
     private static string _base, _data;
     private static int _interval = 5, _expires = 600;
 
-    private static void Main(string[] args)
+    public static void Main(string[] args)
     {
         var port = 5080;
         _data = "vault-data";
