@@ -28,8 +28,9 @@ public static class AvatarLook
         AvatarLayerSlots.OrderFaceLayers(settings.FaceLayerSettings);
         var dropped = AvatarLayerSlots.TrimFaceToBudget(settings.FaceLayerSettings, Rank);
         dropped.AddRange(AvatarLayerSlots.TrimToBudget(settings.BodyLayerSettings, Rank));
+        var owner = avatar.transform.parent != null ? avatar.transform.parent.name : avatar.name;
         foreach (var layer in dropped)
-            Personnel.Core.Log?.Warning($"Avatar '{avatar.name}': layer '{layer.layerPath}' is over the layer budget - left out.");
+            Personnel.Core.Log?.Warning($"Avatar of '{owner}': layer '{layer.layerPath}' is over the layer budget - left out.");
         avatar.LoadAvatarSettings(settings);
         return true;
     }
@@ -43,7 +44,7 @@ public static class AvatarLook
 
     /// <summary>True when the layer is a game asset or a file on disk.</summary>
     public static bool CanResolve(string layerPath) =>
-        !string.IsNullOrWhiteSpace(layerPath) && (File.Exists(layerPath) || Resources.Load<Texture2D>(layerPath) != null);
+        !string.IsNullOrWhiteSpace(layerPath) && (File.Exists(layerPath) || Resources.Load<Object>(layerPath) != null);
 
     /// <summary>A pack's own file outranks a game layer, so the card's art is the last to go.</summary>
     private static int Rank(string layerPath) => File.Exists(layerPath) ? 1 : 0;
