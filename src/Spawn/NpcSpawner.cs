@@ -65,13 +65,15 @@ internal static class NpcSpawner
         var id = def.SaveId ?? def.Id;
         if (NPCManager.GetNPC(id) is { } existing) return existing;
         var role = API.ResolveRole(def);
-        // The vanilla NPC to copy: not blocked, not police, its role fits; the lowest id for a stable choice.
+        // The vanilla NPC to copy: not blocked, not police, not replaced, its role fits (the same role first, so a
+        // civilian is no customer copy while a civilian exists); the lowest id for a stable choice.
         var vanilla = new System.Collections.Generic.List<NPC>();
         for (var i = 0; i < NPCManager.NPCRegistry.Count; i++) vanilla.Add(NPCManager.NPCRegistry[i]);
         var source = vanilla
             .Where(n => n != null && ReplacementRules.BlockReason(n) == null && ReplacementRules.RoleOf(n) != "police"
-                        && ReplacementRules.RoleFits(role, ReplacementRules.RoleOf(n)) && !NpcRegistry.TryGet(n.ID, out _))
-            .OrderBy(n => n.ID, StringComparer.Ordinal).FirstOrDefault();
+                        && ReplacementRules.RoleFits(role, ReplacementRules.RoleOf(n)) && !NpcRegistry.TryGet(n.ID, out _)
+                        && !ReplacementRegistry.TryGet(n.ID, out _))
+            .OrderBy(n => ReplacementRules.RoleOf(n) == role ? 0 : 1).ThenBy(n => n.ID, StringComparer.Ordinal).FirstOrDefault();
         if (source == null)
         {
             Core.Log?.Error($"[spawn] '{def.Id}': no vanilla {role} to copy - not spawned.");
@@ -88,11 +90,14 @@ internal static class NpcSpawner
         data.BasicInfo.FirstName = space < 0 ? name : name.Substring(0, space);
         data.BasicInfo.LastName = space < 0 ? "" : name.Substring(space + 1).Trim();
         data.BasicInfo.HasLastName = data.BasicInfo.LastName.Length > 0;
-        data.Appearance.Impostor = source.NPCData?.Appearance?.Impostor;
+        // The far view is the default impostor: the copy's own would show the vanilla NPC from afar.
+        data.Appearance.Impostor = npc.Avatar?._impostor?._defaultImpostorTexture;
 
+        // With no region named or derived, the copy's region stays; the fallback home is a stand point of that region.
         Region? region = Parse.TryParseEnum<Region>(def.Spawn.Region, out var named) ? named : RegionDefault.Resolve(go, def);
-        if (region.HasValue) data.Region = (EMapRegion)region.Value;
-        var home = HomePoint.FromDef(def, out var from) ?? HomePoint.Fallback(def, out from);
+        data.Region = region.HasValue ? (EMapRegion)region.Value : source.Region;
+        var home = HomePoint.FromDef(def, out var from)
+                   ?? HomePoint.Fallback(new NpcDef { Id = def.Id, Spawn = new NpcSpawn { Region = data.Region.ToString() } }, out from);
         if (home.HasValue) go.transform.position = HomePoint.OnNavMesh(home.Value);
         if (def.Spawn.RotationY.HasValue) go.transform.rotation = Quaternion.Euler(0f, def.Spawn.RotationY.Value, 0f);
 

@@ -242,11 +242,13 @@ namespace Il2CppScheduleOne.NPCs.Movement
             if (_agent == null) _agent = GetComponent<NavMeshAgent>();
         }
 
-        // A new request restarts the path calculation; an interrupting one replaces the waiting callback.
+        // A new request restarts the path calculation; an interrupting one replaces the waiting callback. Interrupting
+        // while the path is still pending resets the pending walk: its callback is dropped and nobody hears the walk end.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetDestination(Vector3 pos, Il2CppSystem.Action<WalkResult> callback = null, bool interruptExistingCallback = true,
             float successThreshold = 1f, float cacheValidTime = 1f)
         {
+            if (interruptExistingCallback && _hasDestination && _agent != null && _agent.pathPending) callback = null;
             if (interruptExistingCallback || _moveResultCallback == null) _moveResultCallback = callback;
             CurrentDestination = pos;
             _successThreshold = successThreshold;
