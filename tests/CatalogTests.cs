@@ -22,13 +22,6 @@ namespace Personnel.Tests
             public ModNpc(string id) : base(id) { }
         }
 
-        private static string GameDir()
-        {
-            var game = Support.NewUserData();
-            MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
-            return game;
-        }
-
         private static Runner Start(string game, params string[] args)
         {
             var runner = new Runner(game, args);
@@ -47,7 +40,7 @@ namespace Personnel.Tests
         [Fact]
         public void CataloguesListTheLoadedTown()
         {
-            var game = GameDir();
+            var game = Support.NewGame();
             Support.Pack("Town", @"{ ""npcs"": [
                 { ""id"": ""ann"", ""replaces"": ""kyle_cooley"", ""appearance"": { ""gender"": 1 },
                   ""customer"": { ""spending"": { ""min"": 50, ""max"": 90 } } },
@@ -84,7 +77,7 @@ namespace Personnel.Tests
         [Fact]
         public void LaunchMarkerRules()
         {
-            var game = GameDir();
+            var game = Support.NewGame();
             var home = new Vector3(10f, 0f, 10f); // the player's save position
 
             // Stale or slot-less: deleted and ignored, the game stays in the menu.

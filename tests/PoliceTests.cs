@@ -22,8 +22,7 @@ namespace Personnel.Tests
         /// <summary>A game folder with the pack; the host started on save 1 (Main loads at the first frame).</summary>
         private static Runner Start(string npcs)
         {
-            var game = Support.NewUserData();
-            MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
+            var game = Support.NewGame();
             Support.Pack("precinct", $"{{ \"npcs\": [ {npcs} ] }}");
             var runner = new Runner(game, "--save", "1");
             runner.Start();
@@ -62,17 +61,13 @@ namespace Personnel.Tests
             // A reload before the world is ready cancels the first load's spawn: one officer, not two.
             Assert.True(runner.RunUntil(() => runner.SceneName == "Main", 5));
             runner.RunFrames(3);
-            var old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
+            var log = Support.Log(() =>
             {
                 LoadManager.Instance.StartGame(LoadManager.SaveGames[0], true);
                 Assert.True(runner.RunUntil(() => Dressed("ryan_save", "pol_ryan"), 600));
                 runner.RunFrames(120);
-            }
-            finally { Console.SetOut(old); }
-            Assert.Contains("Police: the scene changed before the world was ready, spawn cancelled.", log.ToString());
+            });
+            Assert.Contains("Police: the scene changed before the world was ready, spawn cancelled.", log);
 
             var officer = Officer("ryan_save");
             Assert.Equal(1, Count("ryan_save"));

@@ -24,23 +24,13 @@ namespace Personnel.Tests
             ""customer"": { ""spending"": { ""min"": 900, ""max"": 100 }, ""ordersPerWeek"": { ""min"": 9 }, ""standards"": ""veryhigh"",
                 ""affinities"": { ""Marijuana"": -0.8 }, ""preferredProperties"": [ ""focused"", ""nope"" ] } }";
 
-        private static string Capture(Action run)
-        {
-            var old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { run(); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
-
         /// <summary>Writes the packs, starts the host on save 1 and plays until the replacements ran; the log.</summary>
         private static string Play(string game, params (string Folder, string Npcs)[] packs)
         {
             MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
             foreach (var (folder, npcs) in packs) Support.Pack(folder, $"{{ \"npcs\": [ {npcs} ] }}");
             var runner = new Runner(game, "--save", "1");
-            return Capture(() =>
+            return Support.Log(() =>
             {
                 runner.Start();
                 Assert.True(runner.RunUntil(() => LoadManager.Instance.IsGameLoaded, 120));
@@ -104,7 +94,7 @@ namespace Personnel.Tests
 
             // A blocked NPC is refused when applied directly too.
             var mo = new NpcDef { Id = "mo", DisplayName = "Mo", Source = "Bad" };
-            Assert.Contains("[replace] 'ming' is a story NPC - 'Mo' (Bad) not applied.", Capture(() => Assert.False(VanillaReplacer.Apply("ming", mo))));
+            Assert.Contains("[replace] 'ming' is a story NPC - 'Mo' (Bad) not applied.", Support.Log(() => Assert.False(VanillaReplacer.Apply("ming", mo))));
         }
 
         [Fact]

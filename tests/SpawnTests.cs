@@ -23,8 +23,7 @@ namespace Personnel.Tests
         /// <summary>Starts the host on save 1 with a pack of these NPCs and plays until they are spawned; the log.</summary>
         private static string Play(string npcs)
         {
-            var game = Support.NewUserData();
-            MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
+            var game = Support.NewGame();
             Support.Pack("Streets", $"{{ \"npcs\": [ {npcs.Replace('\'', '"')} ] }}");
             _runner = new Runner(game, "--save", "1");
             _log = new StringWriter();
@@ -36,14 +35,7 @@ namespace Personnel.Tests
             });
         }
 
-        private static string Logged(Action run)
-        {
-            var old = Console.Out;
-            Console.SetOut(_log);
-            try { run(); }
-            finally { Console.SetOut(old); }
-            return _log.ToString();
-        }
+        private static string Logged(Action run) => Support.Log(run, _log);
 
         private static string Frames(int frames) => Logged(() => _runner.RunFrames(frames));
 

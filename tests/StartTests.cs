@@ -9,33 +9,14 @@ namespace Personnel.Tests
 {
     public class StartTests
     {
-        /// <summary>A fresh game folder; UserData is set too so Support.Pack writes into it.</summary>
-        private static string GameDir()
-        {
-            var game = Support.NewUserData();
-            MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
-            return game;
-        }
-
-        /// <summary>What the host and the mod print on standard output while <paramref name="run"/> runs.</summary>
-        private static string Log(Action run)
-        {
-            var old = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { run(); }
-            finally { Console.SetOut(old); }
-            return log.ToString();
-        }
-
         [Fact]
         public void HostLoadsTheModItsPacksAndTheSave()
         {
-            var game = GameDir();
+            var game = Support.NewGame();
             Support.Pack("town", "{\"name\":\"Town\",\"npcs\":[{\"id\":\"ann\",\"name\":\"Ann\"},{\"id\":\"bo\",\"name\":\"Bo\"}]}");
             var runner = new Runner(game, "--save", "1");
 
-            var log = Log(() =>
+            var log = Support.Log(() =>
             {
                 runner.Start();
                 Assert.True(runner.RunUntil(() => LoadManager.Instance.IsGameLoaded, 120));
@@ -54,9 +35,9 @@ namespace Personnel.Tests
         [Fact]
         public void ConsoleLinesGoToTheModOrToTheGame()
         {
-            var runner = new Runner(GameDir());
+            var runner = new Runner(Support.NewGame());
 
-            var log = Log(() =>
+            var log = Support.Log(() =>
             {
                 runner.Start();
                 runner.Submit("personnel");

@@ -17,6 +17,25 @@ namespace Personnel.Tests
             return dir;
         }
 
+        /// <summary>A fresh game folder; the mod's UserData is its UserData folder, where Pack writes.</summary>
+        public static string NewGame()
+        {
+            var game = NewUserData();
+            MelonEnvironment.UserDataDirectory = Path.Combine(game, "UserData");
+            return game;
+        }
+
+        /// <summary>What the host and the mod print on standard output while <paramref name="run"/> runs.</summary>
+        public static string Log(Action run, StringWriter into = null)
+        {
+            var old = Console.Out;
+            var log = into ?? new StringWriter();
+            Console.SetOut(log);
+            try { run(); }
+            finally { Console.SetOut(old); }
+            return log.ToString();
+        }
+
         /// <summary>A small card PNG carrying the given npc.json (and optionally meta, portrait, layers).</summary>
         public static byte[] Card(string npcJson, string metaJson = null, byte[] portrait = null, Dictionary<string, byte[]> layers = null)
         {
