@@ -8,7 +8,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
     public class Il2CppObjectBase
     {
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public virtual bool WasCollected => false;
     }
 }
 
@@ -21,19 +20,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(T[] items) { _items = items ?? Array.Empty<T>(); }
 
         public int Length => _items.Length;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-}
-
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.From(typeof(T));
     }
 }

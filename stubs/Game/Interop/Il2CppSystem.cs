@@ -43,7 +43,7 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> _items = new System.Collections.Generic.List<T>();
 
         public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
 
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);

@@ -55,13 +55,13 @@ namespace MelonLoader
     {
         public class Instance
         {
-            public Instance(string name) { Name = name; }
+            private readonly string _name;
 
-            public string Name { get; }
+            public Instance(string name) { _name = name; }
 
-            public void Msg(string txt) => LogOutput.Write(Name, null, txt);
-            public void Warning(string txt) => LogOutput.Write(Name, "WARNING", txt);
-            public void Error(string txt) => LogOutput.Write(Name, "ERROR", txt);
+            public void Msg(string txt) => LogOutput.Write(_name, null, txt);
+            public void Warning(string txt) => LogOutput.Write(_name, "WARNING", txt);
+            public void Error(string txt) => LogOutput.Write(_name, "ERROR", txt);
         }
     }
 }

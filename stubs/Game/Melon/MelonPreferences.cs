@@ -160,7 +160,7 @@ namespace MelonLoader
         // A value in the file is read; a missing or unreadable one is written with the default.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value);
+            var entry = new MelonPreferences_Entry<T>(this, identifier);
             var raw = MelonPreferences.ReadRaw(Identifier, identifier);
             if (raw != null && MelonPreferences.TryParse(raw, typeof(T), out var parsed)) entry.Load((T)parsed);
             else entry.Value = default_value;
@@ -172,16 +172,14 @@ namespace MelonLoader
     {
         private T _value;
 
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue)
+        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier)
         {
             Category = category;
             Identifier = identifier;
-            DefaultValue = defaultValue;
         }
 
         public MelonPreferences_Category Category { get; }
         public string Identifier { get; }
-        public T DefaultValue { get; }
 
         public T Value
         {

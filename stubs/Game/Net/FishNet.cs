@@ -35,7 +35,6 @@ namespace Il2CppFishNet.Object
         public int ObjectId = -1;
         public ulong _SceneId_k__BackingField;
         public bool IsSpawned;
-        public NetworkConnection Owner;
     }
 
     public class NetworkBehaviour : MonoBehaviour
@@ -139,7 +138,6 @@ namespace Il2CppFishNet.Managing.Server
             }
             if (scene.isLoaded && nob.transform.parent == null) SceneManager.MoveGameObjectToScene(nob.gameObject, scene);
             nob.ObjectId = _nextObjectId++;
-            nob.Owner = ownerConnection;
             nob.IsSpawned = true;
             foreach (var behaviour in nob.GetComponentsInChildren<Il2CppFishNet.Object.NetworkBehaviour>(true)) behaviour.OnStartServer();
         }

@@ -59,7 +59,7 @@ namespace S1API.Rendering
             using (var stream = File.OpenRead(path))
                 if (stream.ReadAtLeast(head, head.Length, false) < head.Length) return null;
             if (!PngHeader.TryRead(head, out var width, out var height)) return null;
-            return new Texture2D(width, height) { name = Path.GetFileNameWithoutExtension(path), filterMode = filterMode, wrapMode = wrapMode };
+            return new Texture2D(width, height) { name = Path.GetFileNameWithoutExtension(path) };
         }
     }
 }

@@ -21,13 +21,6 @@ namespace Il2CppScheduleOne
             ["settimescale"] = SetTimeScale,
         };
 
-        public static void SubmitCommand(string args)
-        {
-            var list = new Il2CppSystem.Collections.Generic.List<string>();
-            foreach (var word in (args ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) list.Add(word);
-            SubmitCommand(list);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SubmitCommand(Il2CppSystem.Collections.Generic.List<string> args)
         {
@@ -85,7 +78,6 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class PlayerSingleton<T> : MonoBehaviour where T : PlayerSingleton<T>
     {
         public static T Instance { get; protected set; }
-        public static bool InstanceExists => Instance != null;
 
         protected override void Awake() => Instance = (T)this;
 

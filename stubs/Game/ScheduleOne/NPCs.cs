@@ -79,7 +79,6 @@ namespace Il2CppScheduleOne.NPCs
             if (data.Behaviour != null) AggressionController.SetDefaultValue(data.Behaviour.DefaultAggression);
             if (data.Relation != null)
             {
-                RelationData.RelationDelta = data.Relation.Delta;
                 RelationData.Unlocked = data.Relation.Unlocked;
                 RelationData.Connections.Clear();
                 var ids = data.Relation.Connections;
@@ -211,7 +210,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
     {
         public enum EUnlockType { DirectApproach, Recommendation }
 
-        public float RelationDelta;
         public bool Unlocked;
         public EUnlockType UnlockType;
         public Il2CppSystem.Collections.Generic.List<NPC> Connections = new Il2CppSystem.Collections.Generic.List<NPC>();
@@ -309,11 +307,7 @@ namespace Il2CppScheduleOne.NPCs.Schedules
     {
     }
 
-    public class NPCEvent : NPCAction
-    {
-    }
-
-    public class NPCEvent_StayInBuilding : NPCEvent
+    public class NPCEvent_StayInBuilding : NPCAction
     {
         public NPCEnterableBuilding Building;
     }

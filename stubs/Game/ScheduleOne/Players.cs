@@ -2,7 +2,6 @@
 using Il2CppFishNet;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.PlayerScripts

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal bool _active = true;
         internal Scene _scene;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
 
         internal GameObject(string name, bool withTransform)

@@ -6,8 +6,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public static class NavMesh
@@ -19,7 +17,7 @@ namespace UnityEngine.AI
             var distance = Math.Abs(sourcePosition.y);
             hit = new NavMeshHit();
             if (distance > maxDistance) return false;
-            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), distance = distance, hit = true };
+            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
             return true;
         }
     }
@@ -29,7 +27,7 @@ namespace UnityEngine.AI
         private Vector3 _destination;
         private int _requestFrame = -1;
 
-        public Vector3 destination { get => _destination; set => SetDestination(value); }
+        public Vector3 destination => _destination;
         public bool pathPending => _requestFrame >= 0 && Time.frameCount <= _requestFrame;
 
         public bool SetDestination(Vector3 target)

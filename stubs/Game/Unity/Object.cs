@@ -18,7 +18,7 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value ?? ""; }
 
         public int GetInstanceID() => _id;
-        public override bool WasCollected => _destroyed;
+        public bool WasCollected => _destroyed;
 
         private static bool Alive(Object o) => o is not null && !o._destroyed;
 
@@ -53,8 +53,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject._scene = SceneManager.DontDestroyOnLoadScene;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             var found = new List<T>();
@@ -70,12 +68,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, true, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Copy(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Copy(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Copy(original, parent, true, (position, rotation));
 
         private static Object Copy(Object original, Transform parent, bool worldStays, (Vector3 Position, Quaternion Rotation)? pose)
         {

@@ -9,7 +9,6 @@ namespace UnityEngine
 
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
@@ -19,9 +18,8 @@ namespace UnityEngine
         public static void AdvanceFrame(float deltaSeconds)
         {
             unscaledDeltaTime = deltaSeconds;
-            deltaTime = deltaSeconds * timeScale;
             unscaledTime += unscaledDeltaTime;
-            time += deltaTime;
+            time += deltaSeconds * timeScale;
             frameCount++;
             MonoBehaviour.RunUpdates();
         }
@@ -29,7 +27,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string version { get; set; } = "0.4.0";
+        public static string version { get; } = "0.4.0";
 
         // Set by Quit; the host's frame loop ends when it sees it (and a new host run clears it).
         public static bool QuitRequested { get; set; }
