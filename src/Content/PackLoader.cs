@@ -77,8 +77,8 @@ namespace Personnel.Content
             if (e.behavior is { } b)
                 def.Behavior = new NpcBehavior
                 {
-                    Aggression = b.aggression ?? 0f, Hostile = b.hostile ?? false, MaxHealth = b.maxHealth ?? 100f,
-                    Scale = b.scale ?? 1f, Weapon = b.weapon ?? "", Conversation = b.conversation ?? "none",
+                    Aggression = b.aggression ?? 0f, Hostile = b.hostile ?? false, Weapon = b.weapon ?? "",
+                    Conversation = b.conversation ?? "none",
                 };
             if (e.spawn is { } s)
                 def.Spawn = new NpcSpawn
@@ -86,9 +86,8 @@ namespace Personnel.Content
                     Position = s.x.HasValue || s.y.HasValue || s.z.HasValue ? new Vector3(s.x ?? 0f, s.y ?? 0f, s.z ?? 0f) : null,
                     RotationY = s.rotationY, Physical = s.physical, Auto = s.auto ?? false, Region = s.region ?? "",
                 };
-            if (e.contact is { } c) def.Contact = new NpcContact { Visible = c.visible, MapMarker = c.mapMarker };
             if (e.relationships is { } r)
-                def.Relationships = new NpcRelationships { Delta = r.delta, Unlocked = r.unlocked, UnlockType = r.unlockType, Connections = r.connections };
+                def.Relationships = new NpcRelationships { Delta = r.delta, Unlocked = r.unlocked, Connections = r.connections };
             if (e.customer is { } cu)
                 def.Customer = new NpcCustomer
                 {
@@ -101,17 +100,9 @@ namespace Personnel.Content
                     PreferredProperties = cu.preferredProperties,
                 };
             if (e.dealer is { } d)
-                def.Dealer = new NpcDealer
-                {
-                    Type = d.type, Cut = d.cut, SigningFee = d.signingFee, Home = d.home, CompletedDealsVariable = d.completedDealsVariable,
-                    AllowInsufficientQuality = d.allowInsufficientQuality, AllowExcessQuality = d.allowExcessQuality,
-                };
+                def.Dealer = new NpcDealer { Type = d.type, Cut = d.cut, SigningFee = d.signingFee, Home = d.home };
             if (e.supplier is { } su)
-                def.Supplier = new NpcSupplier
-                {
-                    MinOrderLimit = su.minOrderLimit, MaxOrderLimit = su.maxOrderLimit, Items = su.items,
-                    RecommendMessage = su.recommendMessage, UnlockHint = su.unlockHint, StashDeadDrop = su.stashDeadDrop,
-                };
+                def.Supplier = new NpcSupplier { MinOrderLimit = su.minOrderLimit, MaxOrderLimit = su.maxOrderLimit };
             if (e.schedule != null)
                 def.Schedule = e.schedule.Select(a => a == null ? null : new NpcScheduleAction
                 {
