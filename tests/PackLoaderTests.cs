@@ -21,6 +21,7 @@ namespace Personnel.Tests
                   ""spawn"": { ""x"": 1, ""z"": 3, ""auto"": true },
                   ""schedule"": [ { ""type"": ""walkTo"", ""time"": ""18:05"", ""position"": [1, 2, 3] }, { ""type"": ""sit"" } ] },
                 { ""id"": ""bad"", ""appearance"": { ""skinColor"": ""orange"" } },
+                { ""id"": ""typo"", ""behavior"": { ""aggression"": ""high"" } },
                 { ""id"": ""bo"", ""replaces"": ""ming"" },
                 { ""id"": ""cy"", ""replaces"": ""KYLE_COOLEY"" } ] }");
             Support.Pack("B-Other", @"{ ""npcs"": [ { ""id"": ""ann"" }, { ""id"": ""dee"", ""police"": {} } ] }");

@@ -168,7 +168,8 @@ namespace Personnel.Tests
         {
             Play(@"{ 'id': 'dot', 'customer': {}, 'relationships': { 'connections': [ 'ghost' ] }, 'spawn': { 'auto': true, 'region': 'Northtown' } },
                 { 'id': 'hal', 'customer': {}, 'relationships': { 'connections': [ 'ghost' ], 'unlocked': false }, 'spawn': { 'auto': true } },
-                { 'id': 'kim', 'customer': {}, 'relationships': { 'connections': [ 'mia_kowalski' ] }, 'spawn': { 'auto': true, 'region': 'Northtown' } }");
+                { 'id': 'kim', 'customer': {}, 'relationships': { 'connections': [ 'lee' ] }, 'spawn': { 'auto': true, 'region': 'Northtown' } },
+                { 'id': 'lee', 'spawn': { 'auto': true, 'region': 'Northtown' } }");
             NPC dot = NPCManager.GetNPC("dot"), hal = NPCManager.GetNPC("hal"), kim = NPCManager.GetNPC("kim");
             Frames(300);
             Assert.False(dot.RelationData.Unlocked); // earlier tries only confirm
@@ -177,7 +178,7 @@ namespace Personnel.Tests
             Assert.Contains("'dot' (dot, pack 'Streets') had no connection in the game (no NPC with the id(s) ghost is in the game) - unlocked", log);
             Assert.False(hal.RelationData.Unlocked);
             Assert.Contains("'hal' (hal, pack 'Streets') is locked by relationships.unlocked=false", log);
-            Assert.True(!kim.RelationData.Unlocked && kim.RelationData.Connections[0] == NPCManager.GetNPC("mia_kowalski"));
+            Assert.True(!kim.RelationData.Unlocked && kim.RelationData.Connections[0] == NPCManager.GetNPC("lee")); // spawned after kim
             Assert.Contains("'kim' (kim): 1 connection(s) in the game - stays locked", log);
         }
     }

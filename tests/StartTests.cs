@@ -30,6 +30,7 @@ namespace Personnel.Tests
             Assert.Equal("Main", runner.SceneName);
             Assert.Equal(Path.Combine(game, "Saves", "SaveGame_1"), LoadManager.Instance.LoadedGameFolderPath);
             Assert.Contains("[replace] no pack replaces a vanilla NPC.", log);
+            Assert.Contains("NPC Vault: not connected.", log);
         }
 
         [Fact]

@@ -8,10 +8,8 @@ public static partial class VaultClient
     /// <summary>A vault answer that was not what the call expected.</summary>
     public sealed class VaultException : Exception
     {
-        public HttpStatusCode Status { get; }
-
         public VaultException(HttpStatusCode status, string body)
-            : base($"the vault answered {(int)status}: {Trim(body)}") => Status = status;
+            : base($"the vault answered {(int)status}: {Trim(body)}") { }
     }
 
     /// <summary>One step of the Link flow, reported to BeginConnect's callback.</summary>

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using MelonLoader.Utils;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Personnel.Model;
 using Personnel.Registration;
 using Personnel.Replacements;
@@ -37,18 +37,27 @@ namespace Personnel.Content
                 var manifestPath = Path.Combine(full, "manifest.json");
                 if (!File.Exists(manifestPath)) { Core.Log?.Warning($"Pack '{folder}' has no manifest.json - skipped."); continue; }
                 NpcPackManifest manifest;
-                try { manifest = JsonConvert.DeserializeObject<NpcPackManifest>(File.ReadAllText(manifestPath)); }
+                JArray entries;
+                // Each NPC entry is read on its own, so a value of the wrong type breaks that entry, not the pack.
+                try
+                {
+                    var root = JObject.Parse(File.ReadAllText(manifestPath));
+                    entries = root["npcs"] as JArray ?? new JArray();
+                    root.Remove("npcs");
+                    manifest = root.ToObject<NpcPackManifest>();
+                }
                 catch (Exception e) { Core.Log?.Error($"Pack '{folder}': manifest.json is broken ({e.Message}) - skipped."); continue; }
 
                 var ids = new List<string>();
-                foreach (var entry in manifest?.npcs ?? new List<NpcEntry>())
+                foreach (var token in entries)
                 {
                     try
                     {
+                        var entry = token.ToObject<NpcEntry>();
                         var def = ToDef(entry, folder, full);
                         if (NpcRegistry.Register(def)) ids.Add(def.Id);
                     }
-                    catch (Exception e) { Core.Log?.Error($"Pack '{folder}': NPC '{entry?.id ?? "?"}' is broken ({e.Message}) - skipped."); }
+                    catch (Exception e) { Core.Log?.Error($"Pack '{folder}': NPC '{(token as JObject)?["id"] ?? "?"}' is broken ({e.Message}) - skipped."); }
                 }
                 PackSync.Record(folder, ids);
                 Core.Log?.Msg($"Pack '{folder}' ({manifest?.name ?? folder}): {ids.Count} NPC(s) loaded.");

@@ -49,15 +49,19 @@ internal static class NpcSpawner
 
     internal static int SpawnAll()
     {
-        int spawned = 0;
+        var spawned = new System.Collections.Generic.List<NPC>();
         foreach (var def in NpcRegistry.AllDefs)
         {
             if (def.Spawn?.Auto != true || !string.IsNullOrWhiteSpace(def.Replaces) || def.Police != null) continue;
-            try { if (Spawn(def) != null) spawned++; }
+            try { if (Spawn(def) is { } npc) spawned.Add(npc); }
             catch (Exception e) { Core.Log?.Error($"[spawn] '{def.Id}' could not be spawned ({e.GetType().Name}: {e.Message})."); }
         }
-        Core.Log?.Msg($"[spawn] {spawned} pack NPC(s) in the world.");
-        return spawned;
+        // Connections may name pack NPCs spawned after the one that names them: once all are in, the game
+        // takes each NPC's data again so it can keep those connections.
+        foreach (var npc in spawned)
+            if (npc.NPCData?.Relation?.Connections.Count > 0) npc.InitializeNPC(npc.NPCData);
+        Core.Log?.Msg($"[spawn] {spawned.Count} pack NPC(s) in the world.");
+        return spawned.Count;
     }
 
     internal static NPC Spawn(NpcDef def)
