@@ -77,14 +77,11 @@ public static class LaunchMarker
             }
             // Only the game's own arguments — the path is the new argv[0].
             var args = System.Environment.GetCommandLineArgs();
-            // argv[0] is the executable itself and is dropped. Arguments are joined with single
-            // spaces without re-quoting, so an argument containing a space arrives split in the
-            // new process.
+            // argv[0] is the executable itself and is dropped. Each other argument is handed on
+            // whole, so one containing a space arrives as one; the joined text is only logged.
             var rest = args.Length > 1 ? string.Join(" ", args, 1, args.Length - 1) : "";
-            var started = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            var started = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, System.Linq.Enumerable.Skip(args, 1))
             {
-                FileName = exe,
-                Arguments = rest,
                 WorkingDirectory = System.IO.Path.GetDirectoryName(exe),
                 UseShellExecute = false,
             });
