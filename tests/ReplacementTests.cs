@@ -73,6 +73,7 @@ namespace Personnel.Tests
             Assert.Same(kyle.NPCData.Appearance.Impostor, kyle.Avatar._impostor.Texture);
             Assert.Equal(("VO_Kyle", 0.95f), (kyle.VoiceOverEmitter._currentDatabase.name, kyle.VoiceOverEmitter._defaultPitch));
             Assert.Same(shared, kyle.GetComponent<Customer>().customerData);
+            Assert.Equal(0.6f, Taste(kyle));
             Assert.Equal((0.2f, 500f, 100f, 1000f), (dealer.SalesCutPercentage, dealer.SigningFee, supplier.MinimumDeaddropOrderLimit, supplier.MaximumDeaddropOrderLimit));
             Assert.Empty(VanillaReplacer.Applied);
         }

@@ -314,8 +314,9 @@ namespace Personnel.Police
             yield return null;
             foreach (PoliceOfficer officer in spawned)
             {
-                // After a reload, nothing of the old world is touched.
-                if (generation != _generation || officer == null) { yield break; }
+                // After a reload, nothing of the old world is touched; a destroyed officer is skipped.
+                if (generation != _generation) { yield break; }
+                if (officer == null) { continue; }
                 // One per officer, so a throw leaves the remaining officers to be sent.
                 try
                 {

@@ -48,6 +48,7 @@ namespace Personnel.Replacements
             public VODatabase Voice;
             public float Pitch;
             public CustomerData CustomerData;                      // customers: the vanilla data asset
+            public bool Tasted;                                    // customers: the card set taste values
             public float? Cut, SigningFee;                         // dealers
             public float? MinOrderLimit, MaxOrderLimit;            // suppliers
         }
@@ -216,6 +217,9 @@ namespace Personnel.Replacements
                 var cust = npc.GetComponent<Customer>();
                 if (cust != null && original.CustomerData != null)
                     cust.customerData = original.CustomerData;
+                // a card's taste is also in the live affinity data: back to the vanilla template
+                if (cust != null && original.Tasted && cust.currentAffinityData?.ProductAffinities != null)
+                    original.CustomerData?.DefaultAffinityData?.CopyTo(cust.currentAffinityData);
 
                 var dealer = npc.TryCast<Dealer>();
                 if (dealer?.DealerData != null)
@@ -472,6 +476,7 @@ namespace Personnel.Replacements
                 // Mark records the ID per save, so a later load where no card replaces it can
                 // reset the taste through ResetLeftovers.
                 TasteState.Mark(id);
+                if (_originals.TryGetValue(id, out var o)) o.Tasted = true;
             }
             // The copy is assigned only after every value is written, so an early return above
             // leaves the vanilla data in place.
