@@ -385,14 +385,13 @@ namespace Personnel.Cards
             int v = 0;
             // This inverts the writing loop in Embed. It reads 8 / bits chunks and shifts them in
             // high first.
-            for (int padding = 8 - bits; padding >= 0; padding -= bits) v = (v << bits) | c.Read(bits);
+            for (int shift = 8 - bits; shift >= 0; shift -= bits) v = (v << bits) | c.Read(bits);
             return (byte)v;
         }
 
         private static IEnumerable<KeyValuePair<string, byte[]>> Ordered(CardContents c)
         {
-            var all = Entries(c);
-            var arr = new List<KeyValuePair<string, byte[]>>(all);
+            var arr = new List<KeyValuePair<string, byte[]>>(Entries(c));
             // Ordinal order gives layers/, meta.json, npc.json, portrait.png, whatever order the
             // dictionary enumerates in. Pack and ContentHash both rely on it.
             arr.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));

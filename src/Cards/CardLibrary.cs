@@ -199,14 +199,13 @@ public static class CardLibrary
             e => (e["extensions"]?[ExtensionKey] as JObject)?.Value<string>("code") == code);
 
         // Install the card's image files into the NPC's folder inside the pack.
-        var root = PackDir;
-        var npcDir = Path.Combine(root, code);
+        var npcDir = Path.Combine(PackDir, code);
         var layersDir = Path.Combine(npcDir, "layers");
         // Every layer name is checked before anything on disk is touched. A bad name throws with
         // the old folder still intact, and Import turns the exception into a failed result.
-        foreach (var name0 in c.Layers.Keys)
-            if (!IsInsideFolder(layersDir, Path.Combine(layersDir, name0)))
-                throw new InvalidDataException($"Layer file name '{name0}' does not stay inside the card's layers folder.");
+        foreach (var layerName in c.Layers.Keys)
+            if (!IsInsideFolder(layersDir, Path.Combine(layersDir, layerName)))
+                throw new InvalidDataException($"Layer file name '{layerName}' does not stay inside the card's layers folder.");
         // The NPC folder is wiped before writing, so files from an older version of the same code
         // don't linger next to the new ones.
         if (Directory.Exists(npcDir)) Directory.Delete(npcDir, true);
