@@ -187,9 +187,9 @@ namespace Personnel.Police
 
             foreach (GameObject template in Templates)
             {
-                NetworkObject id = template.GetComponent<NetworkObject>();
-                Core.Log?.Msg("Police: template '" + template.name + "' registered as prefab " + id.PrefabId +
-                              " in collection " + id.SpawnableCollectionId + ".");
+                NetworkObject networkObject = template.GetComponent<NetworkObject>();
+                Core.Log?.Msg("Police: template '" + template.name + "' registered as prefab " + networkObject.PrefabId +
+                              " in collection " + networkObject.SpawnableCollectionId + ".");
             }
             Core.Log?.Msg("Police: copied '" + source.name + "'; it still reads as '" + source.FirstName +
                           "' with id '" + source.ID + "'.");
@@ -203,12 +203,12 @@ namespace Personnel.Police
             foreach (PoliceOfficer officer in Object.FindObjectsOfType<PoliceOfficer>(true))
             {
                 if (officer == null) { continue; }
-                NetworkObject id = officer.GetComponent<NetworkObject>();
-                if (id == null) { continue; }
+                NetworkObject networkObject = officer.GetComponent<NetworkObject>();
+                if (networkObject == null) { continue; }
                 if (source == null || string.CompareOrdinal(officer.name, source.name) < 0)
                 {
                     source = officer;
-                    network = id;
+                    network = networkObject;
                 }
             }
             return network;
@@ -393,10 +393,9 @@ namespace Personnel.Police
                 // An officer without a GUID yet is not set up.
                 if (officer.GUID.ToString() == EmptyGuid) { continue; }
 
-                int instance = officer.GetInstanceID();
                 // Add succeeds only the first time. Dress therefore runs once per officer per
                 // load, and an attempt that failed is not made again.
-                if (Dressed.Add(instance))
+                if (Dressed.Add(officer.GetInstanceID()))
                 {
                     Dress(officer, def);
                 }

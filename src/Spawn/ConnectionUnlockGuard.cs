@@ -125,24 +125,24 @@ internal static class ConnectionUnlockGuard
         // Not final: false asks the caller for another try.
         if (!final) return false;
 
-        var loadedFrom = new List<string>();
-        var unmetFrom = new List<string>();
+        var absentIds = new List<string>();
+        var droppedIds = new List<string>();
         foreach (var raw in ids)
         {
             var id = raw?.Trim();
             if (string.IsNullOrEmpty(id)) continue;
             // Find returning null means no NPC has that id; otherwise the NPC exists but was not
             // linked.
-            if (Find(id) == null) loadedFrom.Add(id);
-            else unmetFrom.Add(id);
+            if (Find(id) == null) absentIds.Add(id);
+            else droppedIds.Add(id);
         }
 
         // Ids with no NPC in the game, then ids whose NPC exists but was not connected.
-        var missing = loadedFrom.Count > 0
-            ? "no NPC with the id(s) " + string.Join(", ", loadedFrom) + " is in the game"
+        var missing = absentIds.Count > 0
+            ? "no NPC with the id(s) " + string.Join(", ", absentIds) + " is in the game"
             : "";
-        if (unmetFrom.Count > 0)
-            missing += (missing.Length > 0 ? "; " : "") + "the game dropped " + string.Join(", ", unmetFrom) +
+        if (droppedIds.Count > 0)
+            missing += (missing.Length > 0 ? "; " : "") + "the game dropped " + string.Join(", ", droppedIds) +
                        " (another region or the NPC itself)";
 
         // Only an explicit false keeps it locked; null or true leads to unlocking.

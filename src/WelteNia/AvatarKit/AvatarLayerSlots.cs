@@ -181,9 +181,9 @@ public static class AvatarLayerSlots
             return removed;
         }
 
-        var extras = CountRenderable(list);
+        var renderable = CountRenderable(list);
         // Entries that do not render are never removed and do not count toward the budget.
-        while (extras > max)
+        while (renderable > max)
         {
             var worst = -1;
             var worstRank = int.MaxValue;
@@ -209,7 +209,7 @@ public static class AvatarLayerSlots
 
             removed.Add(list[worst]);
             list.RemoveAt(worst);
-            extras--;
+            renderable--;
         }
 
         return removed;
