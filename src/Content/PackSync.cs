@@ -715,7 +715,7 @@ namespace Personnel.Content
 
                 // The separator keeps ["ab","c"] and ["a","bc"] from hashing alike. An empty list
                 // leaves the offset basis unchanged.
-                hash ^= (byte)'\n';
+                hash ^= '\n';
                 hash *= 16777619;
             }
 

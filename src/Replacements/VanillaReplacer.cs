@@ -73,7 +73,7 @@ namespace Personnel.Replacements
         public static Original OriginalOf(string vanillaId)
             => _originals.TryGetValue(vanillaId ?? "", out var o) ? o : null;
 
-        // --------------------------------------------------------------- stage 8: scene hook -----
+        // --------------------------------------------------------------- scene hook -----
         /// <summary>Called when a scene is initialized.</summary>
         internal static void OnSceneInitialized(string sceneName)
         {
@@ -162,8 +162,7 @@ namespace Personnel.Replacements
 
             // Capture runs before any Apply step touches the NPC; each part is caught on its own,
             // so a failed part leaves that field null and restore skips it.
-            var original = Capture(npc);
-            _originals[vanillaId] = original;
+            _originals[vanillaId] = Capture(npc);
 
             bool lookOk = ApplyLook(npc, def, vanillaId);
             ApplyImpostor(npc, def, vanillaId);
@@ -606,8 +605,7 @@ namespace Personnel.Replacements
                 {
                     var npcId = ids[i];
                     if (keep.Contains(npcId)) continue;
-                    var nc = VanillaReplacer.Find(npcId);
-                    var cust = nc?.GetComponent<Customer>();
+                    var cust = VanillaReplacer.Find(npcId)?.GetComponent<Customer>();
                     var template = cust?.customerData?.DefaultAffinityData;
                     // IDs that cannot be reset now stay tracked and are tried again on the next
                     // ApplyAll.
@@ -626,7 +624,7 @@ namespace Personnel.Replacements
             }
         }
 
-        // --------------------------------------------- stage 9: contact-list picture ---------
+        // --------------------------------------------- contact-list picture ---------
         /// <summary>Portraits for the contact-list mugshots of replaced NPCs, cached per path.</summary>
         private static readonly Dictionary<string, Sprite> _portraits =
             new Dictionary<string, Sprite>(StringComparer.OrdinalIgnoreCase);
