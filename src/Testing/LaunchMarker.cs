@@ -294,10 +294,9 @@ public static class LaunchMarker
             {
                 return null;
             }
-            var lm = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance;
             // The save list is refreshed on every poll, so saves that appear later are still
             // found.
-            lm.RefreshSaveInfo();
+            Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Persistence.LoadManager>.Instance.RefreshSaveInfo();
             var games = Il2CppScheduleOne.Persistence.LoadManager.SaveGames;
             if (games == null)
             {

@@ -119,8 +119,7 @@ public static class NpcCatalog
                 // Example: "" + " " + "Smith" trims to "Smith"; when both names are empty the id
                 // is used instead.
                 string name = (npc.FirstName + " " + npc.LastName).Trim();
-                Personnel.Model.NpcDef ownedDef;
-                bool personnel = Personnel.Registration.NpcRegistry.TryGet(npc.ID, out ownedDef);
+                bool personnel = Personnel.Registration.NpcRegistry.TryGet(npc.ID, out _);
                 if (!personnel && !mods.Contains(npc.ID))
                 {
                     templates.Add(npc);

@@ -220,7 +220,7 @@ public static class TemplateCatalog
 
     private static JObject Customer(CustomerData d)
     {
-        var sp = new JObject
+        var customer = new JObject
         {
             ["spending"] = new JObject { ["min"] = d.MinWeeklySpend, ["max"] = d.MaxWeeklySpend },
             ["ordersPerWeek"] = new JObject { ["min"] = d.MinOrdersPerWeek, ["max"] = d.MaxOrdersPerWeek },
@@ -246,7 +246,7 @@ public static class TemplateCatalog
                 // affinity.
                 affinities[pa.DrugType.ToString().ToLowerInvariant()] = pa.Affinity;
             }
-        sp["affinities"] = affinities;
+        customer["affinities"] = affinities;
 
         var props = new JArray();
         if (d.PreferredProperties != null)
@@ -256,8 +256,8 @@ public static class TemplateCatalog
                 // Properties without an id are skipped, as nothing could refer to them.
                 if (p != null && !string.IsNullOrEmpty(p.ID)) props.Add(p.ID);
             }
-        sp["preferredProperties"] = props;
-        return sp;
+        customer["preferredProperties"] = props;
+        return customer;
     }
 
     /// <summary>
@@ -266,7 +266,7 @@ public static class TemplateCatalog
     /// </summary>
     private static string Hex(Color c)
     {
-        var col = (Color32)c;
+        Color32 col = c;
         return col.a == 255 ? $"#{col.r:X2}{col.g:X2}{col.b:X2}" : $"#{col.r:X2}{col.g:X2}{col.b:X2}{col.a:X2}";
     }
 }
